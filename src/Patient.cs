@@ -675,7 +675,7 @@ namespace ZALNERO.Database.AtlasDatabase {
 
       // Sessions are saved after the patient so that they can take the patient's Id. A session
       // created before the patient existed got an Id that SaveSessions assigns again.
-      if (Sessions.Any()) {
+      if (sessions?.Any() == true) {
         SaveSessions(isLogging);
       }
     }
