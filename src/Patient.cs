@@ -692,15 +692,14 @@ namespace ZALNERO.Database.AtlasDatabase {
 
     private void SaveNewPatient(bool isLogging) {
       AtlasDatabase.Adapter.Entities.AddToPatient(patient);
-
-      if (isLogging) {
-        AtlasDatabase.Log.Info(Crud.Create, PermissionObject.Patient, Id, Resources.Info_PatientCreated);
-      }
-
       AtlasDatabase.Adapter.Entities.SaveChanges();
       // Set only after SaveChanges returns. If SaveChanges throws, the flag stays false and the
       // next Save tries a create again.
       IsSaved = true;
+
+      if (isLogging) {
+        AtlasDatabase.Log.Info(Crud.Create, PermissionObject.Patient, Id, Resources.Info_PatientCreated);
+      }
     }
 
     private static void AssertUpdatePermissions() {

@@ -36,6 +36,8 @@ namespace ZALNERO.Database.AtlasDatabase {
         if (isLogging) {
           AtlasDatabase.Log.Info(Crud.Update, PermissionObject.Session, Id, Resources.Info_SessionUpdated);
         }
+
+        AtlasDatabase.Adapter.Entities.SaveChanges();
       }
       else {
         if (!AtlasDatabase.Permissions.HasCreate(PermissionObject.Session)) {
@@ -43,14 +45,13 @@ namespace ZALNERO.Database.AtlasDatabase {
         }
 
         AtlasDatabase.Adapter.Entities.AddToSession(session);
+        AtlasDatabase.Adapter.Entities.SaveChanges();
+        IsSaved = true;
 
         if (isLogging) {
           AtlasDatabase.Log.Info(Crud.Create, PermissionObject.Session, Id, Resources.Info_SessionCreated);
         }
       }
-
-      AtlasDatabase.Adapter.Entities.SaveChanges();
-      IsSaved = true;
     }
   }
 }
