@@ -616,7 +616,7 @@ namespace ZALNERO.Database.AtlasDatabase {
                                           ClinicId = AtlasDatabase.Adapter.CurrentClinic?.Id
                                         };
       // The stored value is derived from the current culture's LCID through GeoId.
-      CountryId = System.Globalization.CultureInfo.CurrentCulture.LCID.GeoId();
+      CountryId = CultureInfo.CurrentCulture.LCID.GeoId();
       // Both dates are given the same instant, so a new patient starts with its update time equal
       // to its creation time.
       CreateDate = UpdateDate = DateTime.Now;
@@ -720,13 +720,13 @@ namespace ZALNERO.Database.AtlasDatabase {
 
     public T GetInstance<T>() where T : class {
       if (typeof(T) == typeof(ISession)) {
-        var model = new Session() as T;
-        (model as Session).GetSession.PatientId = Id;
+        var model = new Session();
+        model.GetSession.PatientId = Id;
         // Reading Sessions fills the sessions field on first use. Without this call the field can
         // still be null and the Add below throws.
         Sessions.Count();
-        sessions.Add(model as Session);
-        return model;
+        sessions.Add(model);
+        return model as T;
       }
 
       if (typeof(T) == typeof(ITest)) {
@@ -855,18 +855,17 @@ namespace ZALNERO.Database.AtlasDatabase {
         throw new DatabasePermissionException("No permissions to create session.");
       }
 
-      foreach (var s in sessions) {
-        if (s.IsSaved) {
+      foreach (var session in sessions) {
+        if (session.IsSaved) {
           // Sessions that are already saved are skipped, so calling Save again does not create
           // them twice.
           continue;
         }
 
-        var model = s;
         // PatientId is set again just before saving each session. Sessions created by GetInstance
         // took Id at that time, which may predate the patient's own save.
-        model.GetSession.PatientId = Id;
-        model.Save(isLogging);
+        session.GetSession.PatientId = Id;
+        session.Save(isLogging);
       }
     }
 
