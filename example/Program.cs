@@ -25,18 +25,18 @@ namespace Example {
         AtlasDatabase.Adapter.Application = new DataService.Application {Guid = Guid.NewGuid().ToString()};
 
         var patient = new Patient {FirstName = "Ada", LastName = "Lovelace", BirthDate = new DateTime(1815, 12, 10), Gender = Gender.Female};
-        Console.WriteLine($"J2 new patient: CreateDate {patient.CreateDate:o}, CountryId {patient.CountryId}, IsSaved {patient.IsSaved}");
+        Console.WriteLine($"New patient: CreateDate {patient.CreateDate:o}, CountryId {patient.CountryId}, IsSaved {patient.IsSaved}");
         patient.Save();
-        Console.WriteLine($"J3 saved patient Id {patient.Id}");
+        Console.WriteLine($"Saved patient Id {patient.Id}");
 
         Patient loaded = null;
         entities.Refresh(() => loaded = new Patient(entities.Patient.Where(p => p.Id == patient.Id).First()), MergeOption.OverwriteChanges);
-        Console.WriteLine($"J4 reload: {loaded.FirstName} {loaded.LastName}, born {loaded.BirthDate:d}, {loaded.Gender}, IsSaved {loaded.IsSaved}");
+        Console.WriteLine($"Reload: {loaded.FirstName} {loaded.LastName}, born {loaded.BirthDate:d}, {loaded.Gender}, IsSaved {loaded.IsSaved}");
 
-        loaded.PropertyChanged += (sender, e) => Console.WriteLine($"J9 second instance reloaded (PropertyChanged \"{e.PropertyName}\")");
+        loaded.PropertyChanged += (sender, e) => Console.WriteLine($"Second instance reloaded (PropertyChanged \"{e.PropertyName}\")");
         patient.LastName = "King";
         patient.Save();
-        Console.WriteLine($"J9 second instance reads LastName {loaded.LastName}");
+        Console.WriteLine($"Second instance reads LastName {loaded.LastName}");
         loaded.Dispose();
 
         var image = new DataService.File {Data = Encoding.UTF8.GetBytes("stored image")};
@@ -44,26 +44,26 @@ namespace Example {
         entities.SaveChanges();
         patient.GetPatient.ImageId = image.Id;
         patient.Save();
-        Console.WriteLine($"J6 image: {Encoding.UTF8.GetString(patient.Image.Data)}; without one: {new Patient().Image.Data.Length} bytes of placeholder");
+        Console.WriteLine($"Image: {Encoding.UTF8.GetString(patient.Image.Data)}; without one: {new Patient().Image.Data.Length} bytes of placeholder");
 
-        Console.WriteLine($"J7 clinic: {patient.Clinic.Name}");
+        Console.WriteLine($"Clinic: {patient.Clinic.Name}");
 
         var session = (Session) patient.GetInstance<ISession>();
         session.GetSession.ApplicationId = Guid.Parse(AtlasDatabase.Adapter.Application.Guid);
         patient.Save();
-        Console.WriteLine($"J8 sessions: {string.Join(", ", patient.Sessions.Select(s => s.Id))}");
+        Console.WriteLine($"Sessions: {string.Join(", ", patient.Sessions.Select(s => s.Id))}");
         AtlasDatabase.Adapter.CurrentSession = session.GetSession;
-        Console.WriteLine($"J8 selected session: {new Patient(patient.GetPatient).SelectedSession.Id}");
+        Console.WriteLine($"Selected session: {new Patient(patient.GetPatient).SelectedSession.Id}");
 
         var protocol = new Protocol(session.GetSession) {Name = "Balance", Settings = Encoding.UTF8.GetBytes("<settings level=\"2\"/>")};
         session.Save();
         entities.Detach(session.GetSession);
         protocol = new Protocol(entities.Session.Where(s => s.Id == session.Id).First());
-        Console.WriteLine($"J10 protocol: {protocol.Name}, {Encoding.UTF8.GetString(protocol.Settings)}");
+        Console.WriteLine($"Protocol: {protocol.Name}, {Encoding.UTF8.GetString(protocol.Settings)}");
 
         patient.Delete();
         entities.SaveChanges();
-        Console.WriteLine($"J5 deleted: patient {patient.Id} stored {entities.Patient.AsEnumerable().Any(p => p.Id == patient.Id)}");
+        Console.WriteLine($"Deleted: patient {patient.Id} stored {entities.Patient.AsEnumerable().Any(p => p.Id == patient.Id)}");
       }
     }
   }
